@@ -1,0 +1,18 @@
+/*
+ * Stand-in for the Unity engine, a host program that is not rebuilt: only the members the mod calls.
+ */
+namespace UnityEngine
+{
+    public struct Rect
+    {
+        public float x, y, width, height;
+
+        public Rect(float x, float y, float width, float height)
+        {
+            this.x = x;
+            this.y = y;
+            this.width = width;
+            this.height = height;
+        }
+    }
+}
