@@ -268,9 +268,10 @@ namespace VehicleCaravanCargoFix
         }
 
         /// <summary>
-        /// A row is stale when it has no owner or item, its item is destroyed, its owner is not
-        /// among the current vehicle rows, or the item has left that owner's inventory. Each stale
-        /// row is removed from the list and from all three tracking collections.
+        /// A row is stale when it is not in the given list (a dialog rebuilt or opened anew), has
+        /// no owner or item, its item is destroyed, its owner is not among the current vehicle
+        /// rows, or the item has left that owner's inventory. Each stale row is removed from the
+        /// list and from all three tracking collections, so its item is mirrored again.
         /// </summary>
         private static void RemoveStaleCargoTransferables(List<TransferableOneWay> transferables, List<VehiclePawn> vehicles)
         {
@@ -278,7 +279,8 @@ namespace VehicleCaravanCargoFix
             {
                 var owner = CargoOwners.TryGetValue(cargo, out var trackedOwner) ? trackedOwner : null;
                 var thing = cargo.things.FirstOrDefault();
-                var valid = owner != null
+                var valid = transferables.Contains(cargo)
+                    && owner != null
                     && thing != null
                     && !thing.Destroyed
                     && vehicles.Contains(owner)
