@@ -350,7 +350,7 @@ namespace VehicleCaravanCargoFix
     }
 
     [HarmonyPatch]
-    internal static class Patch_Dialog_FormVehicleCaravan15_CalculateAndRecacheTransferables
+    internal static class Patch_Dialog_FormVehicleCaravan_CalculateAndRecacheTransferables
     {
         /// <summary>
         /// Returning false when the vehicle dialog type is absent makes Harmony skip this patch
@@ -385,7 +385,7 @@ namespace VehicleCaravanCargoFix
     }
 
     [HarmonyPatch]
-    internal static class Patch_Dialog_FormVehicleCaravan15_CountToTransferChanged
+    internal static class Patch_Dialog_FormVehicleCaravan_CountToTransferChanged
     {
         private static bool Prepare()
         {
@@ -419,7 +419,7 @@ namespace VehicleCaravanCargoFix
     }
 
     [HarmonyPatch]
-    internal static class Patch_Dialog_FormVehicleCaravan15_AddItemsFromTransferablesToRandomInventories
+    internal static class Patch_Dialog_FormVehicleCaravan_AddItemsFromTransferablesToRandomInventories
     {
         private static bool Prepare()
         {
