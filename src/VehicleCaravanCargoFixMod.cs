@@ -31,7 +31,7 @@ namespace VehicleCaravanCargoFix
         {
             var listing = new Listing_Standard();
             listing.Begin(inRect);
-            listing.CheckboxLabeled("Enable fix", ref Settings.EnableFix, null, 0f, 1f);
+            listing.CheckboxLabeled("Enable fix", ref Settings.EnableFix);
             listing.End();
         }
     }

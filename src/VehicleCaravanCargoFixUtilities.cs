@@ -142,7 +142,7 @@ namespace VehicleCaravanCargoFix
                     continue;
                 }
 
-                var owner = CargoOwners.TryGetValue(cargo, out var trackedOwner) ? trackedOwner : null;
+                var owner = CargoOwners.GetValueOrDefault(cargo);
                 // MaxCount covers everything the row holds. A row of 75 steel in a selected
                 // vehicle is set to 75, and it is set to 0 when that vehicle is deselected or its
                 // owner is unknown.
@@ -277,7 +277,7 @@ namespace VehicleCaravanCargoFix
         {
             foreach (var cargo in CargoTransferables.ToList())
             {
-                var owner = CargoOwners.TryGetValue(cargo, out var trackedOwner) ? trackedOwner : null;
+                var owner = CargoOwners.GetValueOrDefault(cargo);
                 var thing = cargo.things.FirstOrDefault();
                 var valid = transferables.Contains(cargo)
                     && owner != null
